@@ -59,4 +59,20 @@ namespace WebexPlugin
         {
         }
     }
+
+    // Exception if data can't be encrypted
+    public class EncryptionException : Exception
+    {
+        public EncryptionException(string message) : base(message)
+        {
+        }
+    }
+
+    // Exception if data can't be decrypted
+    public class DecryptionException : Exception
+    {
+        public DecryptionException(string message) : base(message)
+        {
+        }
+    }
 }

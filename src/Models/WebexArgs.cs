@@ -1,4 +1,3 @@
-using CFCPlugin.Models.Args;
 using System.Collections.Generic;
 
 namespace WebexPlugin.Models

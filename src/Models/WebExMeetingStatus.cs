@@ -1,0 +1,14 @@
+namespace WebexPlugin.Models
+{
+    /// <summary>
+    /// Where the hub stands with the conferencing client.
+    /// </summary>
+    public enum WebExMeetingStatus
+    {
+        none,
+        NotInMeeting,
+        JoiningMeeting,
+        InMeeting,
+        LeavingMeeting
+    }
+}
