@@ -55,8 +55,8 @@ namespace WebexPlugin
             // The window runs from 12 hours back to 5 minutes ahead of local time. At 14:00 it
             // asks for start times from 02:00 to 14:05, formatted with en-US so month/day order
             // does not depend on the machine culture.
-            sb.AppendFormat("<startDateStart>{0}</startDateStart>\r\n", DateTime.Now.Subtract(new TimeSpan(12, 0, 0)).ToString("MM/dd/yyyy HH:mm:ssPRIMARY999999", new CultureInfo("en-US")));
-            sb.AppendFormat("<startDateEnd>{0}</startDateEnd>\r\n", DateTime.Now.AddMinutes(5).ToString("MM/dd/yyyy HH:mm:ssPRIMARY999999", new CultureInfo("en-US")));
+            sb.AppendFormat("<startDateStart>{0}</startDateStart>\r\n", DateTime.Now.Subtract(new TimeSpan(12, 0, 0)).ToString("MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US")));
+            sb.AppendFormat("<startDateEnd>{0}</startDateEnd>\r\n", DateTime.Now.AddMinutes(5).ToString("MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US")));
             sb.Append("</dateScope>\r\n");
             sb.Append("<listControl>\r\n");
             sb.AppendFormat("<startFrom >{0}</startFrom>\r\n", 1);
@@ -395,8 +395,7 @@ namespace WebexPlugin
             string err = string.Empty;
             StringBuilder sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n");
-            // The serv prefix is not declared in this envelope, unlike the other requests.
-            sb.Append("<serv:message xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\r\n");
+            sb.Append("<serv:message xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:serv=\"http://www.webex.com/schemas/2002/06/service\">\r\n");
             sb.Append("<header>\r\n");
             sb.Append(GetSecurityContextNode(null));
             sb.Append("</header>\r\n");
