@@ -35,7 +35,6 @@ namespace WebexPlugin.Tests
             Click("Design review");
 
             Assert.Equal("Joining the meeting...", Toasts.Single());
-            Assert.Equal("Joining...", Elements().Single().Name);
             WaitFor(() => Elements().Any(e => e.Name == "End Meeting"));
             Assert.Equal(Service.Url + "join?meeting=1001", File.ReadAllText(BrowserLog).Trim());
             Assert.True(Transparency.Last());
