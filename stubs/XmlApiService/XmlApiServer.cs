@@ -121,7 +121,8 @@ namespace XmlApiService
             }
             var body = request.Descendants("bodyContent").Single();
             var type = (string)body.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance"));
-            switch (type.Substring(type.LastIndexOf('.') + 1))
+            var requestName = type.Substring(type.LastIndexOf('.') + 1);
+            switch (requestName)
             {
                 case "AuthenticateUser":
                     return Success();
@@ -152,7 +153,7 @@ namespace XmlApiService
                     {
                         return Failure("Meeting not found");
                     }
-                    return type.EndsWith("GetjoinurlMeeting")
+                    return requestName == "GetjoinurlMeeting"
                         ? Success(new XElement(Meet + "joinMeetingURL", Url + "join?meeting=" + session.Key))
                         : Success(new XElement(Meet + "hostMeetingURL", Url + "host?meeting=" + session.Key));
                 case "DelMeetingAttendee":
