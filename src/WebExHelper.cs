@@ -181,11 +181,11 @@ namespace WebexPlugin
             _mySettings = Settings;
             _webExApi = new Api(_mySettings, loggingService);
 
-            // Reapplying settings restarts polling. Stop also stops the watcher and clears
-            // _mySettings, which is assigned again above.
+            // Reapplying settings restarts polling with them; the watcher keeps running.
             if (_checkForMeetingsTimer != null)
             {
-                Stop();
+                _checkForMeetingsTimer.Dispose();
+                _checkForMeetingsTimer = null;
             }
 
             if (_checkForMeetingsTimer == null)
@@ -303,6 +303,10 @@ namespace WebexPlugin
                     // WebExRunningHandler has already ended the launch.
                     _meetingStartProcessStopper = new Timer(MeetingStartProcessFailSafe, null, 10000, Timeout.Infinite);
                 }
+                else
+                {
+                    isInMeeting = WebExMeetingStatus.NotInMeeting;
+                }
             }
         }
 
@@ -332,16 +336,19 @@ namespace WebexPlugin
                 {
                     // Finds the iexplore.exe children of the launched browser by parent process ID
                     // through WMI, because the page can run in a child process.
-                    ManagementObjectSearcher MyProcesses = new ManagementObjectSearcher("Select * from Win32_Process Where parentProcessID = " + _meetingStartProcess.Id + " AND Caption = 'iexplore.exe'");
-                    foreach (ManagementObject proc in MyProcesses.Get())
+                    using (ManagementObjectSearcher MyProcesses = new ManagementObjectSearcher("Select * from Win32_Process Where parentProcessID = " + _meetingStartProcess.Id + " AND Caption = 'iexplore.exe'"))
+                    using (ManagementObjectCollection children = MyProcesses.Get())
                     {
-                        try
+                        foreach (ManagementObject proc in children)
                         {
-                            Process.GetProcessById(System.Convert.ToInt32(proc["ProcessId"])).Kill();
-                        }
-                        catch (Exception)
-                        {
-                            // Assume already killed.
+                            try
+                            {
+                                Process.GetProcessById(System.Convert.ToInt32(proc["ProcessId"])).Kill();
+                            }
+                            catch (Exception)
+                            {
+                                // Assume already killed.
+                            }
                         }
                     }
                     _meetingStartProcess.Kill();

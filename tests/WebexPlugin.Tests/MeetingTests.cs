@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using Intel.BCP.Utils.Services;
 using Intel.CFC.Plugin;
+using WebexPlugin.Models;
 using Xunit;
 
 namespace WebexPlugin.Tests
@@ -67,6 +69,22 @@ namespace WebexPlugin.Tests
 
             WaitFor(() => Elements().Any(e => e.Name == "Design review"), 13);
             Assert.False(ClientRunning());
+        }
+
+        [Fact]
+        public void JoiningStillWorksAfterAnUnknownMeetingAndReappliedSettings()
+        {
+            var helper = new WebExHelper(new LoggingService());
+            helper.ApplySettings(Settings.Load());
+            helper.ApplySettings(Settings.Load());
+            WaitFor(() => helper.Meetings.Count == 3);
+
+            helper.Join("9999");
+            Assert.Equal(WebExMeetingStatus.NotInMeeting, helper.isInMeeting);
+
+            helper.Join("1001");
+            WaitFor(() => helper.isInMeeting == WebExMeetingStatus.InMeeting);
+            helper.Stop();
         }
 
         [Fact]
