@@ -96,9 +96,9 @@ namespace WebexPlugin
                 }
             }
 
-            // ClearSalt sets _salt to null only after the delete returns, so a non-null value here
-            // means the delete threw.
-            if (_salt != null)
+            // ClearSalt sets _salt to null only after the delete returns; a caught exception means
+            // the delete threw, even when no salt was loaded.
+            if (_salt != null || e != null)
             {
                 throw new EntropyNotClearedException("Can't clear salt from the registry", e);
             }
@@ -211,6 +211,10 @@ namespace WebexPlugin
             {
                 throw e;
             }
+            finally
+            {
+                saltKey.Dispose();
+            }
         }
 
         /// <summary>
@@ -256,6 +260,10 @@ namespace WebexPlugin
                 catch (Exception)
                 {
                     encoded = string.Empty;
+                }
+                finally
+                {
+                    saltKey.Dispose();
                 }
             }
 

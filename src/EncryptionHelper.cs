@@ -32,12 +32,9 @@ namespace WebexPlugin
                 throw new EncryptionException("Error encrypting:" + e.Message);
             }
         }
-        /// <summary>
-        /// ASCII encoding turns non-ASCII characters into '?', so such secrets do not round-trip.
-        /// </summary>
         public string EncryptString(string data)
         {
-            return Convert.ToBase64String(Encrypt(Encoding.ASCII.GetBytes(data)));
+            return Convert.ToBase64String(Encrypt(Encoding.UTF8.GetBytes(data)));
         }
 
         public byte[] Decrypt(byte[] data)
@@ -57,7 +54,7 @@ namespace WebexPlugin
         /// </summary>
         public string DecryptString(string data)
         {
-            return Encoding.ASCII.GetString(Decrypt(Convert.FromBase64String(data)));
+            return Encoding.UTF8.GetString(Decrypt(Convert.FromBase64String(data)));
         }
     }
 }

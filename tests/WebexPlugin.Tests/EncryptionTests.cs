@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using WebexPlugin.Models;
 using Xunit;
 
@@ -13,6 +14,8 @@ namespace WebexPlugin.Tests
             Assert.Equal(SitePassword, settings.ClearPassword);
             Assert.Equal(Service.Url + "WBXService/XMLService", settings.api_url);
             Assert.Equal(HubEmail, settings.hub_email);
+            var helper = new EncryptionHelper(DpapiSalt.GetEntropy());
+            Assert.Equal("Kennwort-äöü-€", helper.DecryptString(helper.EncryptString("Kennwort-äöü-€")));
         }
 
         [Fact]
@@ -37,6 +40,29 @@ namespace WebexPlugin.Tests
             var fresh = DpapiSalt.GetEntropy();
             Assert.Equal(256, fresh.Length);
             Assert.NotEqual(old, fresh);
+        }
+
+        [Fact]
+        public void ClearingASaltThatCannotBeDeletedThrowsEvenWhenItWasNotLoaded()
+        {
+            DpapiSalt.SetEntropy(DpapiSalt.GenerateSalt());
+            var saltKey = "/etc/mono/registry/LocalMachine/software/intel/unitepluginforwebex";
+            Assert.Equal(0, Run("chattr", "+i " + saltKey));
+            try
+            {
+                Assert.Throws<EntropyNotClearedException>(() => DpapiSalt.ClearEntropy());
+            }
+            finally
+            {
+                Run("chattr", "-i " + saltKey);
+            }
+        }
+
+        private static int Run(string command, string arguments)
+        {
+            var process = Process.Start(command, arguments);
+            process.WaitForExit();
+            return process.ExitCode;
         }
     }
 }
