@@ -83,14 +83,14 @@ namespace WebexPlugin
 					timeout--;
 					try
 					{
-						// Searches only the top-level windows of the client process. The dialog
-						// may be that window itself or one of its direct children.
-						var rootElement = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id));
+						// Searches each top-level window of the client process. The dialog may be
+						// that window itself or one of its direct children.
+						foreach (AutomationElement rootElement in AutomationElement.RootElement.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id)))
 						if (rootElement != null)
 						{
 							string elementName = rootElement.GetCurrentPropertyValue(AutomationElement.NameProperty).ToString();
 							AutomationElement dialog = null;
-							if (elementName == LeaveMeetingDialogName)
+							if (elementName == LeaveMeetingDialogName || elementName == EndMeetingDialogName)
 							{
 								dialog = rootElement;
 							}
@@ -183,7 +183,7 @@ namespace WebexPlugin
 						timeout--;
 						try
 						{
-							AutomationElement rootElement = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id));
+							foreach (AutomationElement rootElement in AutomationElement.RootElement.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id)))
 							if (rootElement != null)
 							{
 								string elementName = rootElement.GetCurrentPropertyValue(AutomationElement.NameProperty).ToString();
