@@ -632,7 +632,7 @@ namespace WebexPlugin
 
 		public PluginUIElement GetJoiningButton()
 		{
-			return _joinButton;
+			return _joiningButton;
 		}
 
 		public PluginUIElement GetEndingButton()
