@@ -86,7 +86,6 @@ namespace WebexPlugin
 						// Searches each top-level window of the client process. The dialog may be
 						// that window itself or one of its direct children.
 						foreach (AutomationElement rootElement in AutomationElement.RootElement.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id)))
-						if (rootElement != null)
 						{
 							string elementName = rootElement.GetCurrentPropertyValue(AutomationElement.NameProperty).ToString();
 							AutomationElement dialog = null;
@@ -184,7 +183,6 @@ namespace WebexPlugin
 						try
 						{
 							foreach (AutomationElement rootElement in AutomationElement.RootElement.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, webexWatcher.WebExProcess.Id)))
-							if (rootElement != null)
 							{
 								string elementName = rootElement.GetCurrentPropertyValue(AutomationElement.NameProperty).ToString();
 								AutomationElement dialog = null;
